@@ -595,8 +595,9 @@ namespace CynoNex
 
 
         /// <summary>
-        /// The fragment is cut only for the existence check; the browser still gets the full link
-        /// so it can jump to the anchor. For "Basic_Views/a.htm#p1" the check is on
+        /// The fragment is cut only for the existence check; the browser gets the file's URI with
+        /// the fragment put back, so it can jump to the anchor (a plain path string would escape
+        /// '#' into the file name). For "Basic_Views/a.htm#p1" the check is on
         /// "Basic_Views/a.htm" under helpDir. A rooted link makes Path.Combine ignore helpDir. A
         /// missing file throws; callers decide how to report it.
         /// </summary>
@@ -619,7 +620,7 @@ namespace CynoNex
             }
 
             // Navigate to the file
-            webBrowser.Navigate(uri);
+            webBrowser.Navigate(new Uri(new Uri(path).AbsoluteUri + uri.Substring(path.Length)));
         }
 
         /// <summary>
