@@ -44,7 +44,15 @@ namespace CynoNex
                         id = message;
                         // Each message reruns the same lookup and navigation as startup; the
                         // static id keeps the last requested topic.
-                        FocusTreeViewItem(id);
+                        try
+                        {
+                            FocusTreeViewItem(id);
+                        }
+                        catch (Exception ex)
+                        {
+                            // A missing page is shown here and the viewer keeps running.
+                            MessageBox.Show("An error occurred: " + ex.Message, "Runtime Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                        }
                     });
 
                     // CustomWndProc does not read this result.
@@ -317,7 +325,15 @@ namespace CynoNex
                         browserItem.IsExpanded = true;
                         browserItem.Focus();
 
-                        Navigate(attrInfo.Link!);
+                        try
+                        {
+                            Navigate(attrInfo.Link!);
+                        }
+                        catch (Exception ex)
+                        {
+                            // A missing page is shown here and the viewer keeps running.
+                            MessageBox.Show("An error occurred: " + ex.Message, "Runtime Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                        }
                     }
                 }
             }
