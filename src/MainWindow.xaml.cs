@@ -744,7 +744,7 @@ namespace CynoNex
         private static readonly string WINDOW_GUID = "86779984-88E8-4a31-A38A-917610BA403C";
         private const int GWL_WNDPROC = -4;
         private const int WM_DESTROY = 0x0002;
-        private const int CUSTOM_MESSAGE_ID = 12; // WM_SETTEXT, carries the help section id as text
+        private const int WM_SETTEXT = 0x000C; // Carries the help section id as text
 
         private static IntPtr hWndMessageWindow;
         private static IntPtr oldWndProc;
@@ -787,7 +787,7 @@ namespace CynoNex
         {
             // The text arrives as a pointer in lParam and is read as a null-terminated ANSI
             // string.
-            if (msg == CUSTOM_MESSAGE_ID)
+            if (msg == WM_SETTEXT)
             {
                 string? receivedMessage = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(lParam);
                 if (messageCallback != null)
