@@ -293,13 +293,13 @@ namespace CynoNex
                     {
                         // Tag holds the tree item itself so selecting a result can expand, focus
                         // and navigate it.
-                        var g = new ListBoxItem
+                        var resultItem = new ListBoxItem
                         {
                             Content = attrInfo.Title,
                             Tag = result
                         };
 
-                        searchResultsList.Items.Add(g);
+                        searchResultsList.Items.Add(resultItem);
                     }
                 }
             }
@@ -317,13 +317,13 @@ namespace CynoNex
         {
             if (searchResultsList.SelectedItem is ListBoxItem selectedItem)
             {
-                if (selectedItem.Tag is TreeViewItem browserItem)
+                if (selectedItem.Tag is TreeViewItem treeViewItem)
                 {
-                    var attrInfo = browserItem.Tag as AttributeInfo;
+                    var attrInfo = treeViewItem.Tag as AttributeInfo;
                     if (attrInfo != null)
                     {
-                        browserItem.IsExpanded = true;
-                        browserItem.Focus();
+                        treeViewItem.IsExpanded = true;
+                        treeViewItem.Focus();
 
                         try
                         {
