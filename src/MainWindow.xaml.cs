@@ -650,7 +650,7 @@ namespace CynoNex
             if (treeViewItem == null)
             {
                 treeViewItem = FindTreeViewItem(id, treeRoot, false);
-                if (treeViewItem == null && treeViewItem == null)
+                if (treeViewItem == null)
                 {
                     // This changes only the parameter, which hides the static id field, so the
                     // field keeps the id as received.
